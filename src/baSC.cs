@@ -68,7 +68,7 @@ namespace ZALVIVIA.Installer {
 		private static void DoInstall () {
 			string appPath = Assembly.GetExecutingAssembly().Location;
 			// Strips the file name: "C:\Setup\baSC.exe" becomes "C:\Setup".
-			appPath = appPath.Substring(0, appPath.LastIndexOf('\\'));
+			appPath = appPath.Substring(0, appPath.LastIndexOf(Path.DirectorySeparatorChar));
 			Environment.CurrentDirectory = appPath;
 
 			bool re1 = false;
@@ -83,10 +83,10 @@ namespace ZALVIVIA.Installer {
 			// throws a NullReferenceException that is swallowed, leaving p1 null and re1 false, so
 			// nothing is replaced.
 			try {
-				rk = Registry.ClassesRoot.OpenSubKey(@"\baSecurity.Security\Clsid");
+				rk = Registry.ClassesRoot.OpenSubKey(@"baSecurity.Security\Clsid");
 				CLSID = rk.GetValue("").ToString();
 				rk.Close();
-				rkInprocServer32		= Registry.ClassesRoot.OpenSubKey(@"\CLSID\"+CLSID+@"\InprocServer32");
+				rkInprocServer32		= Registry.ClassesRoot.OpenSubKey(@"CLSID\"+CLSID+@"\InprocServer32");
 				p1						= rkInprocServer32.GetValue("").ToString();
 				rkInprocServer32.Close();
 				fi						= FileVersionInfo.GetVersionInfo(p1);
@@ -96,10 +96,10 @@ namespace ZALVIVIA.Installer {
 			} catch {}
 
 			try {
-				rk = Registry.ClassesRoot.OpenSubKey(@"\baLChecker.LicenseChecker\Clsid");
+				rk = Registry.ClassesRoot.OpenSubKey(@"baLChecker.LicenseChecker\Clsid");
 				CLSID = rk.GetValue("").ToString();
 				rk.Close();
-				rkInprocServer32		= Registry.ClassesRoot.OpenSubKey(@"\CLSID\"+CLSID+@"\InprocServer32");
+				rkInprocServer32		= Registry.ClassesRoot.OpenSubKey(@"CLSID\"+CLSID+@"\InprocServer32");
 				p2						= rkInprocServer32.GetValue("").ToString();
 				rkInprocServer32.Close();
 				fi						= FileVersionInfo.GetVersionInfo(p2);
@@ -204,17 +204,15 @@ namespace ZALVIVIA.Installer {
 
 			#region RegisterRegistry
 			try {
-				// OpenSubKey returns null when the key does not exist, and the null reference is
-				// swallowed, so the names are written only if the key is already present. 1033 and
-				// 1049 are the English and Russian locale IDs.
-				rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZALVIVIA\SharedComponents\CompanyName", true);
+				// 1033 and 1049 are the English and Russian locale IDs.
+				rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZALVIVIA\SharedComponents\CompanyName");
 				rk.SetValue("1033", "Example Vendor");
 				rk.SetValue("1049", "Example Vendor");
 				rk.Close();
 			} catch {}
 
 			try {
-				rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZALVIVIA\SharedComponents\ProductName", true);
+				rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZALVIVIA\SharedComponents\ProductName");
 				rk.SetValue("1033", "PWA Shared Components");
 				rk.SetValue("1049", "Компоненты PWA");
 				rk.Close();
@@ -327,7 +325,7 @@ namespace ZALVIVIA.Installer {
 		/// </summary>
 		private static void DoUninstall () {
 			string appPath = Assembly.GetExecutingAssembly().Location;
-			appPath = appPath.Substring(0, appPath.LastIndexOf('\\'));
+			appPath = appPath.Substring(0, appPath.LastIndexOf(Path.DirectorySeparatorChar));
 			Environment.CurrentDirectory = appPath;
 
 			string path=null;
