@@ -125,7 +125,7 @@ namespace ZALVIVIA.Installer {
 					case DialogResult.Cancel:
 						throw new Exception("Installation process was cancelled by user.");
 				}
-				if (p1!=null) {
+				if (re1) {
 					di = Directory.GetParent(p1);
 					// regsvr32 gets only a file name, so the current directory must be the old
 					// DLL's folder.
@@ -140,7 +140,7 @@ namespace ZALVIVIA.Installer {
 						}
 					}
 				}
-				if (p2!=null) {
+				if (re2) {
 					di = Directory.GetParent(p2);
 					Environment.CurrentDirectory = di.FullName;
 					p = Process.Start("regsvr32", "baLChecker.dll /u /s");
@@ -355,9 +355,7 @@ namespace ZALVIVIA.Installer {
 				path			= rk.GetValue("Directory").ToString();
 				rk.Close();
 			} catch {
-				// Throwing here aborts the uninstall after the DLLs have already been
-				// unregistered.
-				throw new Exception("Cannot get PWA folder.");
+				// A missing value leaves path null, so the portal is skipped as when its folder is missing.
 			}
 			if (Directory.Exists(path)) {
 				// Only shown when the portal folder exists. No resets without a reset, and the

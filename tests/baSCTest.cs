@@ -42,16 +42,16 @@ namespace ZALVIVIA.Installer.Tests {
 		}
 
 		[Theory]
-		[InlineData("2.00.0170", "Escape")]
-		[InlineData("2.00.0170", "Return")]
-		[InlineData("2.00.0180", null)]
-		public void InstallReplacesAnOtherBaSecurityVersionAsAnswered (string version, string keys) {
+		[InlineData("2.00.0170", null, "Escape")]
+		[InlineData("2.00.0170", null, "Return")]
+		[InlineData("2.00.0180", null, null)]
+		[InlineData("2.00.0180", "1.01.0020", "Return")]
+		public void InstallReplacesOnlyAnOtherVersionAsAnswered (string version, string checker, string keys) {
 			string old = dir + "/old";
 			Directory.CreateDirectory(old);
-			File.WriteAllText(old + "/v.cs", "[assembly: System.Reflection.AssemblyFileVersion(\"" + version + "\")]");
-			Run("mcs", "-target:library -out:old/BaSecurity.DLL old/v.cs");
-			Key("basecurity.security/clsid", "{B1}");
-			Key("clsid/{b1}/inprocserver32", old + "/BaSecurity.DLL");
+			Register("basecurity.security", "{B1}", "BaSecurity.DLL", version);
+			if (checker!=null)
+				Register("balchecker.licensechecker", "{B2}", "baLChecker.dll", checker);
 			string output = Run("mono", setup + "/baSC.exe /install", keys);
 			if (keys == "Escape") {
 				Assert.Contains("Installation process was cancelled by user.", output);
@@ -59,10 +59,11 @@ namespace ZALVIVIA.Installer.Tests {
 				Assert.DoesNotContain("regsvr32", output);
 				Assert.Empty(Portal());
 			} else {
-				Assert.Equal((keys == "Return" ? "iisreset: IIS was reset\nregsvr32 baSecurity.dll /u /s in " + old + "\n" : "") + Installed(), output);
+				Assert.Equal((keys == "Return" ? "iisreset: IIS was reset\n" + Unregistered(checker == null ? "baSecurity.dll" : "baLChecker.dll", old) : "") + Installed(), output);
 				Assert.Equal(files, Portal());
 			}
-			Assert.Equal(keys != "Return", File.Exists(old + "/BaSecurity.DLL"));
+			Assert.Equal(keys != "Return" || checker != null, File.Exists(old + "/BaSecurity.DLL"));
+			Assert.False(File.Exists(old + "/baLChecker.dll"));
 			Assert.True(File.Exists(old + "/v.cs"));
 		}
 
@@ -99,7 +100,7 @@ namespace ZALVIVIA.Installer.Tests {
 			Assert.Equal("", Run("mono", setup + "/baSC.exe /Install"));
 			File.Delete(dir + "/registry/LocalMachine/software/microsoft/office/11.0/ms project/services/configuration/views notification/values.xml");
 			Assert.Contains("An error has occured during the installation", Run("mono", setup + "/baSC.exe /install"));
-			Assert.Contains("Cannot get PWA folder.", Run("mono", setup + "/baSC.exe /uninstall"));
+			Assert.Equal(Unregistered("baSecurity.dll", setup) + Unregistered("baLChecker.dll", setup) + Unregistered("baPWAUtil.dll", setup), Run("mono", setup + "/baSC.exe /uninstall"));
 			Assert.Empty(Portal());
 		}
 
@@ -117,6 +118,16 @@ namespace ZALVIVIA.Installer.Tests {
 
 		string[] Portal () {
 			return Directory.GetFiles(portal, "*", SearchOption.AllDirectories).Select(f => f.Substring(portal.Length)).OrderBy(f => f).ToArray();
+		}
+
+		/// <summary>
+		/// Builds dir/old/file with the given file version and registers it in ClassesRoot under progId and clsid.
+		/// </summary>
+		void Register (string progId, string clsid, string file, string version) {
+			File.WriteAllText(dir + "/old/v.cs", "[assembly: System.Reflection.AssemblyFileVersion(\"" + version + "\")]");
+			Run("mcs", "-target:library -out:old/" + file + " old/v.cs");
+			Key(progId + "/clsid", clsid);
+			Key("clsid/" + clsid.ToLower() + "/inprocserver32", dir + "/old/" + file);
 		}
 
 		void Key (string key, string value) {
