@@ -76,7 +76,7 @@ namespace ZALVIVIA.Installer.Tests {
 			File.WriteAllText(portal + "IMAGES/other.gif", "");
 			File.WriteAllText(portal + "LIBRARY/other.asp", "");
 			string output = Run("mono", setup + "/baSC.exe /uninstall", keys);
-			Assert.StartsWith(Unregistered("baSecurity.dll", setup) + Unregistered("baLChecker.dll", setup) + Unregistered("baPWAUtil.dll", setup), output);
+			Assert.StartsWith(Uninstalled(), output);
 			Assert.Equal(keys == "Return", output.Contains("IIS was reset"));
 			Assert.Equal(keys == "Escape", output.Contains("Uninstallation process was cancelled by user."));
 			string[] others = { "IMAGES/other.gif", "LIBRARY/other.asp" };
@@ -100,7 +100,7 @@ namespace ZALVIVIA.Installer.Tests {
 			Assert.Equal("", Run("mono", setup + "/baSC.exe /Install"));
 			File.Delete(dir + "/registry/LocalMachine/software/microsoft/office/11.0/ms project/services/configuration/views notification/values.xml");
 			Assert.Contains("An error has occured during the installation", Run("mono", setup + "/baSC.exe /install"));
-			Assert.Equal(Unregistered("baSecurity.dll", setup) + Unregistered("baLChecker.dll", setup) + Unregistered("baPWAUtil.dll", setup), Run("mono", setup + "/baSC.exe /uninstall"));
+			Assert.Equal(Uninstalled(), Run("mono", setup + "/baSC.exe /uninstall"));
 			Assert.Empty(Portal());
 		}
 
@@ -114,6 +114,10 @@ namespace ZALVIVIA.Installer.Tests {
 
 		string Installed () {
 			return Registered("baSecurity.dll", setup) + Registered("baLChecker.dll", setup) + Registered("baPWAUtil.dll", setup) + Registered("aspSmartUpload.dll", dir + "/windows/System32");
+		}
+
+		string Uninstalled () {
+			return Unregistered("baSecurity.dll", setup) + Unregistered("baLChecker.dll", setup) + Unregistered("baPWAUtil.dll", setup);
 		}
 
 		string[] Portal () {
