@@ -76,7 +76,7 @@ namespace ZALVIVIA.Installer {
 			string p1=null, p2=null;
 
 			RegistryKey rk, rkInprocServer32;
-			string CLSID, fileName;
+			string CLSID, fileVersion;
 			FileVersionInfo fi;
 			#region DetectOlderVersions
 			// Reads the ProgID's CLSID, then that CLSID's InprocServer32 path. A missing key
@@ -90,8 +90,8 @@ namespace ZALVIVIA.Installer {
 				p1						= rkInprocServer32.GetValue("").ToString();
 				rkInprocServer32.Close();
 				fi						= FileVersionInfo.GetVersionInfo(p1);
-				fileName				= fi.FileVersion;
-				if (fileName!=BA_SECURITY_VER)
+				fileVersion				= fi.FileVersion;
+				if (fileVersion!=BA_SECURITY_VER)
 					re1 = true;
 			} catch {}
 
@@ -103,8 +103,8 @@ namespace ZALVIVIA.Installer {
 				p2						= rkInprocServer32.GetValue("").ToString();
 				rkInprocServer32.Close();
 				fi						= FileVersionInfo.GetVersionInfo(p2);
-				fileName				= fi.FileVersion;
-				if (fileName!=BA_LCHECKER_VER)
+				fileVersion				= fi.FileVersion;
+				if (fileVersion!=BA_LCHECKER_VER)
 					re2 = true;
 			} catch {}
 			#endregion
