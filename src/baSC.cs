@@ -158,7 +158,7 @@ namespace ZALVIVIA.Installer {
 			Environment.CurrentDirectory = appPath;
 
 			string path=null;
-			DirectoryInfo srcLibrary=null, srcImages=null, dstLibrary=null, rootDir=null;
+			DirectoryInfo dstLibrary=null, srcImages=null, dstImages=null, rootDir=null;
 			DirectoryInfo[] dirs=null;
 			FileInfo[] files=null;
 
@@ -240,7 +240,7 @@ namespace ZALVIVIA.Installer {
 					dirs	= rootDir.GetDirectories();
 					foreach (DirectoryInfo diTemp in dirs) {
 						if (diTemp.Name.ToUpper()=="IMAGES") {
-							dstLibrary = diTemp;
+							dstImages = diTemp;
 							break;
 						}
 					}
@@ -249,7 +249,7 @@ namespace ZALVIVIA.Installer {
 					// the install.
 					foreach (DirectoryInfo diTemp in dirs) {
 						if (diTemp.Name.ToUpper()=="LIBRARY") {
-							srcLibrary = diTemp;
+							dstLibrary = diTemp;
 							break;
 						}
 					}
@@ -298,7 +298,7 @@ namespace ZALVIVIA.Installer {
 				files	= srcImages.GetFiles();
 				foreach (FileInfo fiTemp in files) {
 					// Overwrites any existing files with the same names in the portal.
-					fiTemp.CopyTo(dstLibrary.FullName+"\\"+fiTemp.Name, true);
+					fiTemp.CopyTo(dstImages.FullName+"\\"+fiTemp.Name, true);
 				}
 
 				// Reuses srcImages to hold the source LIBRARY folder, and reuses dirs from the
@@ -311,7 +311,7 @@ namespace ZALVIVIA.Installer {
 				}
 				files	= srcImages.GetFiles();
 				foreach (FileInfo fiTemp in files) {
-					fiTemp.CopyTo(srcLibrary.FullName+"\\"+fiTemp.Name, true);
+					fiTemp.CopyTo(dstLibrary.FullName+"\\"+fiTemp.Name, true);
 				}
 			} catch (Exception exc) {
 				throw new Exception("An error has occured during the installation:\n\n"+exc.Message+"\n\nInstallation will be cancelled.");
