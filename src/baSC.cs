@@ -358,7 +358,7 @@ namespace ZALVIVIA.Installer {
 				// A missing value leaves path null, so the portal is skipped as when its folder is missing.
 			}
 			if (Directory.Exists(path)) {
-				// Only shown when the portal folder exists. No resets without a reset, and the
+				// Only shown when the portal folder exists. No skips the reset, and the
 				// files are still deleted.
 				switch (MessageBox.Show(null, BA_PRODUCT_IISRESET_CONFIRM, BA_PRODUCT_NAME, BA_PRODUCT_IISRESET_CONFIRM_BTN)) {
 					case DialogResult.Yes:
